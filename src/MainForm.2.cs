@@ -301,7 +301,11 @@ namespace CalnoMex.Edge.Agent
 
             if (lblGlobalStatus != null)
             {
-                if (isSyncing)
+                if (state.isRevoked)
+                {
+                    SetGlobalStatus("● LICENÇA REVOGADA - BLOQUEADO", RedErr);
+                }
+                else if (isSyncing)
                 {
                     lblGlobalStatus.Text = "● A SINCRONIZAR";
                     if (isDarkTheme)
