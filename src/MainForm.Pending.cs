@@ -6,11 +6,6 @@ namespace CalnoMex.Edge.Agent
     // Members whose issues are still open; each throws naming its issue.
     public partial class MainForm : Form
     {
-        private void btnConfigLock_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 3"); }
-        private void SaveAllConfigs() { throw new NotImplementedException("issue 3"); }
-        private void btnSaveAll_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 3"); }
-        private void btnSaveConfig_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 3"); }
-        private void btnUnlockSql_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 3"); }
 
         private void ApplyZoneSoftConfig(ZoneSoftConfig detected, bool save) { throw new NotImplementedException("issue 4"); }
         private void btnAutoDetect_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 4"); }
