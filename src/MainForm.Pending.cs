@@ -7,11 +7,6 @@ namespace CalnoMex.Edge.Agent
     public partial class MainForm : Form
     {
 
-        private void ApplyZoneSoftConfig(ZoneSoftConfig detected, bool save) { throw new NotImplementedException("issue 4"); }
-        private void btnAutoDetect_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 4"); }
-        private void btnDetectZoneSoft_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 4"); }
-        private void btnBrowseXdl_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 4"); }
-        private void btnTestSql_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 4"); }
 
         private string HttpPost(string url, string json, string token) { throw new NotImplementedException("issue 5"); }
         private void btnOnboardStart_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 5"); }
@@ -27,16 +22,5 @@ namespace CalnoMex.Edge.Agent
         private void InstallServiceAndAutoStart() { throw new NotImplementedException("issue 7"); }
         private void btnEnableAutoStart_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 7"); }
         private void btnEnableAutoStart2_Click(object sender, EventArgs e) { throw new NotImplementedException("issue 7"); }
-    }
-
-    public class ZoneSoftConfig
-    {
-        public bool Found;
-        public string Database;
-    }
-
-    public static class ZoneSoftDetector
-    {
-        public static ZoneSoftConfig AutoDetect(bool deepSearch) { throw new NotImplementedException("issue 4"); }
     }
 }
