@@ -585,6 +585,7 @@ namespace CalnoMex.Edge.Agent
             }
 
             state.isRevoked = true;
+            SaveState();
             if (syncTimer != null) syncTimer.Stop();
             StopEdgeApiServer();
             SetGlobalStatus("● LICENÇA REVOGADA - BLOQUEADO", RedErr);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using System.Web.Script.Serialization;
 using CalnoMex.Edge.Agent;
 using Xunit;
 
@@ -90,6 +92,18 @@ namespace CockpitSync.Tests
             return typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args);
         }
 
+        public void SyncNow()
+        {
+            Click("Sincronizar Agora");
+            WaitForSync();
+        }
+
+        public void WaitForSync()
+        {
+            WaitFor(() => !Get<bool>("isSyncing"));
+            Pump(100);
+        }
+
         public string Log { get { return Get<RichTextBox>("rtbLogs").Text; } }
 
         public static void Pump(int ms)
@@ -165,6 +179,69 @@ namespace CockpitSync.Tests
         {
             if (!process.HasExited) process.Kill();
             process.WaitForExit();
+        }
+    }
+
+    /// <summary>The POS SQL Server and the gateway stand-ins, with one store (code CMX-TESTE-1) in their stores.json.</summary>
+    public sealed class Servers : IDisposable
+    {
+        public const string Code = "CMX-TESTE-1";
+        public readonly string Data = Path.Combine(Agent.Dir, "gateway-data");
+        public readonly Stub Sql, Gateway;
+
+        public Servers()
+        {
+            if (Directory.Exists(Data)) Directory.Delete(Data, true);
+            SetRevoked(false);
+            Sql = new Stub("sqlserver.py", Path.Combine(Agent.Stubs, "zsrest.sql"));
+            Gateway = new Stub("gateway.py", Path.Combine(Agent.Dir, "stores.json"), Data);
+            Agent.Reset("{\"serverUrl\":\"http://127.0.0.1:" + Gateway.Port + "\",\"sqlPort\":" + Sql.Port + ",\"sqlDatabase\":\"zsrest\"}");
+        }
+
+        public void SetRevoked(bool revoked)
+        {
+            File.WriteAllText(Path.Combine(Agent.Dir, "stores.json"), "[{\"activationKey\":\"" + Code + "\",\"storeId\":7,\"storeName\":\"Casa Teste\",\"securityPin\":\"1357\",\"allowedDocs\":[\"FS\",\"FT\",\"FR\"],\"syncDays\":30,\"syncStartDate\":\"2026-01-01\",\"revoked\":" + (revoked ? "true" : "false") + "}]");
+        }
+
+        /// <summary>Bodies the gateway accepted at one endpoint.</summary>
+        public List<Dictionary<string, object>> Received(string endpoint)
+        {
+            string path = Path.Combine(Data, endpoint + ".jsonl");
+            if (!File.Exists(path)) return new List<Dictionary<string, object>>();
+            return File.ReadAllLines(path).Select(l => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(l)).ToList();
+        }
+
+        /// <summary>Ids of the rows of one stream the gateway received, in order.</summary>
+        public List<long> Ingested(string stream, string idColumn = "id")
+        {
+            return Received("ingest").Where(b => (string)b["stream"] == stream)
+                .SelectMany(b => ((System.Collections.ArrayList)b["rows"]).Cast<Dictionary<string, object>>())
+                .Select(r => Convert.ToInt64(r[idColumn])).ToList();
+        }
+
+        public void Execute(string sql, params object[] values)
+        {
+            using (SqlConnection cn = new SqlConnection("Data Source=127.0.0.1," + Sql.Port + ";User ID=sa;Password=x"))
+            using (SqlCommand cmd = new SqlCommand(sql, cn))
+            {
+                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                cn.Open();
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Pairs through the onboarding card and waits for the first sync.</summary>
+        public void Pair(Agent a)
+        {
+            a.Get<System.Windows.Forms.TextBox>("txtOnboardKey").Text = Code;
+            a.Click("Ativar Loja & Siga");
+            a.WaitForSync();
+        }
+
+        public void Dispose()
+        {
+            Sql.Dispose();
+            Gateway.Dispose();
         }
     }
 }
