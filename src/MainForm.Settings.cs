@@ -25,6 +25,14 @@ namespace CalnoMex.Edge.Agent
             config.sqlUser = txtSqlUser.Text.Trim();
             config.sqlPassword = txtSqlPassword.Text;
             SaveConfig();
+            try
+            {
+                ApplyAutoStartSetting();
+            }
+            catch (Exception ex)
+            {
+                AppendLog("Arranque automático não aplicado: " + ex.Message, "WARN");
+            }
 
             syncTimer.Interval = config.pollIntervalSeconds * 1000;
             lblZoneSoftFile.Text = string.IsNullOrEmpty(config.sqlDatabase) ? "Ficheiro .xdl: (deteção automática ativa)" : ("BD ativa: " + config.sqlDatabase + " (" + config.sqlServer + ")");
