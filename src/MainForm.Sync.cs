@@ -85,9 +85,9 @@ namespace CalnoMex.Edge.Agent
                 }
                 AppendLog("Sincronização concluída: " + sent + " registo(s) enviados ao gateway.", "OK");
             }
-            catch (LicenseRevokedException)
+            catch (LicenseRevokedException ex)
             {
-                HandleLicenseRevoked();
+                AppendLog("Sincronização interrompida: " + ex.Message, "WARN");
             }
             catch (Exception ex)
             {
