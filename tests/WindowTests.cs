@@ -87,6 +87,21 @@ namespace CockpitSync.Tests
         }
 
         [Fact]
+        public void MinimizeHidesToTrayAndTrayMenuRestores()
+        {
+            Agent.Reset(Config);
+            using (Agent a = new Agent())
+            {
+                a.Click("Minimizar para Tray");
+                Assert.False(a.Form.Visible);
+                a.Get<ContextMenuStrip>("trayMenu").Items[0].PerformClick();
+                Agent.Pump(100);
+                Assert.True(a.Form.Visible);
+                Assert.Equal(FormWindowState.Normal, a.Form.WindowState);
+            }
+        }
+
+        [Fact]
         public void DiagnosticsReportGoesToClipboardAndClearEmptiesLog()
         {
             Agent.Reset(Config, Paired);
