@@ -78,9 +78,9 @@ namespace CalnoMex.Edge.Agent
                 string value = pair.Substring(eq + 1).Trim();
                 if (key == "data source" || key == "server")
                 {
-                    int comma = value.IndexOf(',');
+                    int comma = value.IndexOf(','), port;
                     result.Server = comma < 0 ? value : value.Substring(0, comma).Trim();
-                    if (comma >= 0) result.Port = int.Parse(value.Substring(comma + 1).Trim());
+                    if (comma >= 0 && int.TryParse(value.Substring(comma + 1).Trim(), out port)) result.Port = port;
                     result.Found = true;
                 }
                 else if (key == "initial catalog" || key == "database") result.Database = value;
