@@ -58,7 +58,7 @@ namespace CalnoMex.Edge.Agent
                     {
                         Dictionary<string, object> docFilter = new Dictionary<string, object> { { "@start", syncStart } };
                         for (int i = 0; i < state.allowedDocs.Count; i++) docFilter.Add("@doc" + i, state.allowedDocs[i]);
-                        string filter = " AND ts >= @start AND tipodoc IN (" + string.Join(", ", docFilter.Keys.Skip(1)) + ")";
+                        string filter = " AND ts >= @start AND tipodoc IN (" + string.Join(", ", state.allowedDocs.Select((doc, i) => "@doc" + i)) + ")";
                         sent += SyncStream(connection, "documentos", "ts", filter, docFilter, () => FromWatermark(wm.documentos_ts), rows =>
                         {
                             foreach (Dictionary<string, object> row in rows)

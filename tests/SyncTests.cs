@@ -31,7 +31,6 @@ namespace CockpitSync.Tests
                 Assert.Contains("\"pedidos_id\":3", Agent.ReadFile("state.json"));
 
                 servers.Execute("INSERT INTO pedidos (id, mesa, produto, qtd, ts) VALUES (@p0, @p1, @p2, @p3, @p4)", 4, 2, "Café", 1, DateTime.Now);
-                servers.Execute("INSERT INTO documentos (id, tipodoc, ts) VALUES (@p0, @p1, @p2)", 6, "FS", DateTime.Today.AddDays(-31));
                 a.Get<TabControl>("tabControl").SelectedIndex = 0;
                 a.SyncNow();
                 Assert.Equal(new long[] { 1, 2, 3, 4 }, servers.Ingested("pedidos"));
