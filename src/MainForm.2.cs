@@ -625,7 +625,7 @@ namespace CalnoMex.Edge.Agent
                 if (p.ShowDialog(this) == DialogResult.OK)
                 {
                     string entered = txtPin.Text.Trim();
-                    string expected = string.IsNullOrEmpty(config.securityPin) ? (string.IsNullOrEmpty(state.securityPin) ? "5928" : state.securityPin.Trim()) : config.securityPin.Trim();
+                    string expected = string.IsNullOrEmpty(config.securityPin) ? (string.IsNullOrEmpty(state.securityPin) ? null : state.securityPin.Trim()) : config.securityPin.Trim();
 
                     if (entered == expected || (!string.IsNullOrEmpty(config.activationKey) && entered.Equals(config.activationKey.Trim(), StringComparison.OrdinalIgnoreCase)))
                     {
@@ -633,7 +633,7 @@ namespace CalnoMex.Edge.Agent
                     }
                     else
                     {
-                        MessageBox.Show(this, "PIN incorreto. Acesso restrito a administradores autorizados.\n\n(O PIN padrão é 5928 ou o definido nas configurações da sua empresa na consola web).", "Segurança CalnoMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        MessageBox.Show(this, "PIN incorreto. Acesso restrito a administradores autorizados.\n\n(O PIN é o definido nas configurações da sua empresa na consola web).", "Segurança CalnoMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                 }
             }
