@@ -86,7 +86,8 @@ namespace CalnoMex.Edge.Agent
             lblHeaderTitle.BackColor = Color.Transparent;
             // Text stays empty, so the Label's own text drawing adds nothing and only the
             // DrawTextRun output appears. The 220 px run rectangle sits inside the 305 px label.
-            lblHeaderTitle.Paint += (s, ev) => DrawTextRun(ev.Graphics, "CalnoMex", new Rectangle(0, 0, 220, 23), new Font("Segoe UI", 11f, FontStyle.Bold), BrandOrange, BrandBlue);
+            Font headerTitleFont = new Font("Segoe UI", 11f, FontStyle.Bold);
+            lblHeaderTitle.Paint += (s, ev) => DrawTextRun(ev.Graphics, "CalnoMex", new Rectangle(0, 0, 220, 23), headerTitleFont, BrandOrange, BrandBlue);
 
             Label lblHeaderStrapline = new Label();
             lblHeaderStrapline.Text = "v2.6.0 · F&B Forensic & Analytics · Conector POS Assinado";
@@ -651,11 +652,11 @@ namespace CalnoMex.Edge.Agent
             pnlCfgBox1.Controls.Add(new Label { Text = "Ciclo (s):", Location = new Point(12, 263), Size = new Size(58, 18), AutoSize = false, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = InkSecondary });
             numInterval = new NumericUpDown();
             // The range is 10 s to 3600 s (one hour), set before Value for the same range check.
-            // Math.Max lifts a stored 0 or 5 to 10. The box can then show a different cycle from
-            // lblSum4Sub, which prints the raw config value.
+            // Math.Max lifts a stored 0 or 5 to 10 and Math.Min lowers a stored cycle above 3600. The box
+            // can then show a different cycle from lblSum4Sub, which prints the raw config value.
             numInterval.Minimum = 10;
             numInterval.Maximum = 3600;
-            numInterval.Value = Math.Max(10, config.pollIntervalSeconds);
+            numInterval.Value = Math.Min(3600, Math.Max(10, config.pollIntervalSeconds));
             numInterval.Location = new Point(72, 260);
             numInterval.Width = 64;
             numInterval.BackColor = BgSubtle;

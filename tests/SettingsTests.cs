@@ -5,7 +5,7 @@ namespace CockpitSync.Tests
 {
     public class SettingsTests
     {
-        const string Config = "{\"serverUrl\":\"http://127.0.0.1:9\",\"sqlServer\":\"pos-host\",\"sqlDatabase\":\"zsrest\",\"securityPin\":\"4321\"}";
+        const string Config = "{\"serverUrl\":\"http://127.0.0.1:9\",\"sqlServer\":\"pos-host\",\"sqlDatabase\":\"zsrest\",\"securityPin\":\"4321\",\"pollIntervalSeconds\":7200}";
 
         [Fact]
         public void PinGuardsTheSettingsTab()
@@ -23,6 +23,13 @@ namespace CockpitSync.Tests
                 Assert.Same(a.Get<TabPage>("tabConfig"), tabs.SelectedTab);
                 Assert.Equal("Trancar Config.", a.Get<Button>("btnConfigLock").Text);
             }
+            Agent.Reset("{\"serverUrl\":\"http://127.0.0.1:9\",\"securityPin\":\"\"}", "{\"securityPin\":\"\"}");
+            using (Agent a = new Agent())
+            {
+                a.Pin = "5928";
+                a.Click("Configurações");
+                Assert.Equal(2, a.Get<TabControl>("tabControl").TabPages.Count);
+            }
         }
 
         [Fact]
@@ -33,6 +40,7 @@ namespace CockpitSync.Tests
             {
                 a.Pin = "4321";
                 a.Click("Configurações");
+                Assert.Equal(3600, a.Get<NumericUpDown>("numInterval").Value);
                 a.Get<TextBox>("txtSqlServer").Text = "pos-server";
                 a.Get<TextBox>("txtSqlPassword").Text = "pw-9";
                 a.Get<NumericUpDown>("numInterval").Value = 45;
