@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Data;
 using System.Threading;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Drawing;

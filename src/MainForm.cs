@@ -1,19 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Data.SqlClient;
-using System.IO.Compression;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
-using System.Drawing.Text;
 using System.Windows.Forms;
-using System.Net.Security;
-using System.ServiceProcess;
-using System.Security.Cryptography;
-using System.Xml.Xsl;
-using Microsoft.Win32;
-using System.Diagnostics.Eventing.Reader;
-using System.Web.Script.Serialization;
 
 namespace CalnoMex.Edge.Agent
 {
