@@ -38,7 +38,7 @@ namespace CalnoMex.Edge.Agent
                 ApplyControlTheme(tabConfig);
             }
             RefreshStatusLabels();
-            InvalidateCharts();
+            Invalidate(true);
         }
 
         private void ApplyControlTheme(Control ctrl)
@@ -585,7 +585,7 @@ namespace CalnoMex.Edge.Agent
             state.isRevoked = true;
             SaveState();
             if (syncTimer != null) syncTimer.Stop();
-            StopEdgeApiServer();
+            StopCloudLogTimer();
             SetGlobalStatus("● LICENÇA REVOGADA - BLOQUEADO", RedErr);
             AppendLog("ALERTA CRÍTICO: A licença deste sincronizador foi revogada/suspensa pelo servidor central. Todas as transmissões foram bloqueadas.", "ERROR");
             MessageBox.Show(this, "A licença deste sincronizador foi revogada ou suspensa no painel de administração.\nO agente foi bloqueado e as transmissões foram interrompidas.", "Licença Revogada", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -27,7 +27,7 @@ namespace CalnoMex.Edge.Agent
             this.StartPosition = FormStartPosition.CenterScreen;
             this.ShowInTaskbar = false;
             this.AutoScroll = false;
-            this.Icon = GetBrandIcon();
+            this.Icon = GetAppIcon();
             this.Font = new Font("Segoe UI", 8.75f, FontStyle.Regular);
             this.BackColor = BgApp;
             this.ForeColor = InkPrimary;
