@@ -309,12 +309,12 @@ namespace CalnoMex.Edge.Agent
                     if (isDarkTheme)
                     {
                         lblGlobalStatus.BackColor = Color.FromArgb(18, 38, 54);
-                        lblGlobalStatus.ForeColor = Color.FromArgb(56, 189, 248);
+                        lblGlobalStatus.ForeColor = BrandBlue;
                     }
                     else
                     {
                         lblGlobalStatus.BackColor = Color.FromArgb(224, 242, 254);
-                        lblGlobalStatus.ForeColor = Color.FromArgb(2, 132, 199);
+                        lblGlobalStatus.ForeColor = BrandBlue;
                     }
                 }
                 else if (isOnboarded)
@@ -656,7 +656,7 @@ namespace CalnoMex.Edge.Agent
             else if (statusText.Contains("Sincronizar") || statusText.Contains("Atualizar"))
             {
                 lblGlobalStatus.BackColor = isDarkTheme ? Color.FromArgb(18, 38, 54) : Color.FromArgb(224, 242, 254);
-                lblGlobalStatus.ForeColor = isDarkTheme ? Color.FromArgb(56, 189, 248) : Color.FromArgb(2, 132, 199);
+                lblGlobalStatus.ForeColor = BrandBlue;
             }
             else if (statusText.Contains("REVOGADA") || statusText.Contains("ERRO") || statusText.Contains("Erro"))
             {
