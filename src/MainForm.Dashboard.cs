@@ -442,7 +442,7 @@ namespace CalnoMex.Edge.Agent
         }
 
         // =====================================================================
-        // SECURITY & FEATURES RE-INTEGRATION METHODS
+        // LOGGING, LICENCE REVOCATION & SECURITY
         // =====================================================================
         private void AppendLog(string message, string level = "INFO")
         {
